@@ -147,6 +147,9 @@ public class UpdaterTests
 	{
 		PlayerLoop.Clicks.Enqueue("Cancel");
 		Run("Installation interrupted.");
+		int frames = 0;
+		Until(screen => ++frames > 60);
+		Assert.False(File.Exists(Install("game.exe")));
 		PlayerLoop.Clicks.Enqueue("Update");
 		Run("Update completed.");
 		Assert.True(File.Exists(Install("game.exe")));
