@@ -63,6 +63,8 @@ public class Updater : MonoBehaviour
 				} while (line.Length > 0);
 				
 				UnityEngine.Debug.Log(response);
+				if (!Regex.IsMatch(response, @"^HTTP/\S+ 200\b"))
+					throw new IOException(response.Substring(0, response.IndexOf('\r')));
 
 				var regex = new Regex(@"(?<=Content-Length:\s)\d+", RegexOptions.IgnoreCase);
 				contentLength = uint.Parse(regex.Match(response).Value);
@@ -88,9 +90,11 @@ public class Updater : MonoBehaviour
 			byte[] bufferData = new byte[1024*256];
 			if (n < contentLength)
 			{
-				if (networkStream.DataAvailable)
+				if (client.Poll(0, SelectMode.SelectRead))
 				{
 					read = networkStream.Read(bufferData, 0, bufferData.Length);
+					if (read == 0)
+						throw new IOException("Connection closed after " + n + " of " + contentLength + " bytes");
 					n += read;
 					fileStream.Write(bufferData, 0, read);
 				}
@@ -282,7 +286,9 @@ public bool ExtractZipFile(string archiveFilenameIn, string password, string out
 				byte[] buffer = new byte[4096];
 				Stream zipStream = zf.GetInputStream(zipEntry);
 
-				String fullZipToPath = Path.Combine(outFolder, entryFileName);
+				String fullZipToPath = Path.GetFullPath(Path.Combine(outFolder, entryFileName));
+				if (!fullZipToPath.StartsWith(Path.GetFullPath(outFolder), StringComparison.Ordinal))
+					throw new ZipException("Entry outside the install folder: " + entryFileName);
 				string directoryName = Path.GetDirectoryName(fullZipToPath);
 				if (directoryName.Length > 0)
 					Directory.CreateDirectory(directoryName);
@@ -293,7 +299,7 @@ public bool ExtractZipFile(string archiveFilenameIn, string password, string out
 					ICSharpCode.SharpZipLib.Core.StreamUtils.Copy(zipStream, streamWriter, buffer);
 				}
 			}
-		} catch(ZipException ex) {
+		} catch(Exception ex) {
 			result = false;
 			UpdateFailed(ex.ToString());
 			UnityEngine.Debug.Log(ex.ToString());

@@ -4,7 +4,9 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using ICSharpCode.SharpZipLib.BZip2;
 using UnityEngine;
 using Xunit;
@@ -132,6 +134,54 @@ public class UpdaterTests
 		PlayerLoop.Clicks.Enqueue("Close");
 		Until(screen => !screen.Contains("Decompressing files failed"));
 		Assert.Contains("[Update]", loop.Screen);
+	}
+
+	[Fact]
+	public void EntryOutsideTheInstallFolderFailsToUnpack()
+	{
+		using (ZipArchive zip = ZipFile.Open(Path.Combine(updatepc, "GameExe_en.zip"), ZipArchiveMode.Update))
+			zip.CreateEntry("../outside.txt");
+		Run("Decompressing files failed");
+		Assert.False(File.Exists(Path.Combine(appData, "outside.txt")));
+	}
+
+	[Fact]
+	public void FileThatCannotBeWrittenFailsToUnpack()
+	{
+		Run("Update completed.");
+		File.Delete(Install("game.exe"));
+		Directory.CreateDirectory(Install("game.exe"));
+		File.WriteAllText(Path.Combine(updatepc, "version_en.txt"), "3.0 en");
+		Restart("Decompressing files failed");
+		Assert.Contains("[Update]", loop.Screen);
+	}
+
+	[Fact]
+	public void DownloadCutShortFails()
+	{
+		server.Stop();
+		TcpListener cut = new TcpListener(IPAddress.Any, 80);
+		cut.Start();
+		try
+		{
+			Task.Run(() =>
+			{
+				using (Socket client = cut.AcceptSocket())
+				{
+					client.Receive(new byte[4096]);
+					client.Send(System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 1000\r\n\r\nPK"));
+				}
+			});
+			Updater.FileDownload download = new Updater.FileDownload();
+			Assert.Equal(string.Empty, download.Start(Path.Combine(appData, "game.zip")));
+			float perc = 0;
+			Assert.Throws<IOException>(() => Eventually(() => download.Update(ref perc)));
+		}
+		finally
+		{
+			cut.Stop();
+			server = UpdateServer.Start(site);
+		}
 	}
 
 	[Fact]
