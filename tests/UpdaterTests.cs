@@ -11,7 +11,7 @@ using ICSharpCode.SharpZipLib.BZip2;
 using UnityEngine;
 using Xunit;
 
-// Each test runs the launcher as the start does, against the update-site stand-in; they share the engine's statics and run one at a time.
+// The jobs' tests run the launcher as the start does, against the update-site stand-in; they share the engine's statics and run one at a time.
 public class UpdaterTests
 {
 	static string site = Directory.CreateTempSubdirectory().FullName;
