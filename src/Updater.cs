@@ -98,7 +98,7 @@ public class Updater : MonoBehaviour
 					n += read;
 					fileStream.Write(bufferData, 0, read);
 				}
-				perc = (float)n / (float)contentLength;
+				perc = (float)n / contentLength;
 				
 				return false;
 			}
@@ -204,7 +204,7 @@ public void DrawProgressBar()
 {
 	GUI.DrawTexture(new Rect(m_vPos.x, m_vPos.y, m_vSize.x, m_vSize.y), progressBarEmpty);
 	float minus = 0.08529412f;
-	GUI.DrawTextureWithTexCoords(new Rect(m_vPos.x, m_vPos.y, (29) + (m_vSize.x - 58) * Mathf.Clamp01((m_fprogress)), m_vSize.y), progressBarFull, new Rect(0, 0, minus + (1-minus*2) * Mathf.Clamp01(m_fprogress), 1));
+	GUI.DrawTextureWithTexCoords(new Rect(m_vPos.x, m_vPos.y, 29 + (m_vSize.x - 58) * Mathf.Clamp01(m_fprogress), m_vSize.y), progressBarFull, new Rect(0, 0, minus + (1-minus*2) * Mathf.Clamp01(m_fprogress), 1));
 }
 
 private void SaveToSite(string _logdata)
