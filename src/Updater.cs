@@ -17,7 +17,7 @@ public class Updater : MonoBehaviour
 		private string host = "www.updates.example";
 		private string uri = "/game/updatepc/GameExe.zip";
 		public uint contentLength;
-		public int n = 0;
+		public int bytesReceived = 0;
 		private int read;
 		private NetworkStream networkStream;
 		private FileStream fileStream;
@@ -88,17 +88,17 @@ public class Updater : MonoBehaviour
 		public bool Update(ref float perc)
 		{
 			byte[] bufferData = new byte[1024*256];
-			if (n < contentLength)
+			if (bytesReceived < contentLength)
 			{
 				if (client.Poll(0, SelectMode.SelectRead))
 				{
 					read = networkStream.Read(bufferData, 0, bufferData.Length);
 					if (read == 0)
-						throw new IOException("Connection closed after " + n + " of " + contentLength + " bytes");
-					n += read;
+						throw new IOException("Connection closed after " + bytesReceived + " of " + contentLength + " bytes");
+					bytesReceived += read;
 					fileStream.Write(bufferData, 0, read);
 				}
-				perc = (float)n / contentLength;
+				perc = (float)bytesReceived / contentLength;
 				
 				return false;
 			}
@@ -203,8 +203,8 @@ public void UpdateFailed(string _szError)
 public void DrawProgressBar()
 {
 	GUI.DrawTexture(new Rect(m_vPos.x, m_vPos.y, m_vSize.x, m_vSize.y), progressBarEmpty);
-	float minus = 0.08529412f;
-	GUI.DrawTextureWithTexCoords(new Rect(m_vPos.x, m_vPos.y, 29 + (m_vSize.x - 58) * Mathf.Clamp01(m_fprogress), m_vSize.y), progressBarFull, new Rect(0, 0, minus + (1-minus*2) * Mathf.Clamp01(m_fprogress), 1));
+	float margin = 0.08529412f;
+	GUI.DrawTextureWithTexCoords(new Rect(m_vPos.x, m_vPos.y, 29 + (m_vSize.x - 58) * Mathf.Clamp01(m_fprogress), m_vSize.y), progressBarFull, new Rect(0, 0, margin + (1-margin*2) * Mathf.Clamp01(m_fprogress), 1));
 }
 
 private void SaveToSite(string _logdata)
